@@ -206,7 +206,7 @@ namespace main
                 p.StartInfo.RedirectStandardOutput = true;
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.Arguments = "/c net session";
-                p.StartInfo.FileName = "C:\\Windows\\System32\\cmd.exe";
+                p.StartInfo.FileName = Path.Combine(Environment.SystemDirectory, "cmd.exe");
                 p.Start();
                 string line;
                 while ((line = p.StandardOutput.ReadLine()) != null)
