@@ -149,7 +149,8 @@ namespace tests
                 Thread.Sleep((61 - DateTime.Now.Second) * 1000);
             }
 
-            Start(Cfg(), "10.0.0.7 Carol\nlocalhost dave\n10.0.0.8 administrator\n");
+            // The first server is down; the next one still gets every line.
+            Start(Cfg().Replace("127.0.0.1", "127.0.0.2 127.0.0.1"), "10.0.0.7 Carol\nlocalhost dave\n10.0.0.8 administrator\n");
             Assert.Equal("/LHU 10.0.0.7 " + CAROL, NextLine(20000));
             Assert.Equal("/LHU 127.0.0.1 " + DAVE, NextLine(5000));
             WaitFor("already sent, 127.0.0.1 - dave");
