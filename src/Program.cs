@@ -285,12 +285,8 @@ namespace main
                                     if (!Lib.IsValidIPv4(ip))
                                     {
                                         log.InfoFormat("Program.ReadNetSession, Not a valid IP address, {0}.", ip);
-                                        // Only names ending in "$" are dropped here. Any other
-                                        // unresolved value still goes on to the checks below.
-                                        if (ip.EndsWith("$"))
-                                        {
-                                            continue;
-                                        }
+                                        // A value that is still not IPv4 is dropped here.
+                                        continue;
                                     }
 
                                     if (uname.ToLower() == "administrator")
