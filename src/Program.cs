@@ -170,9 +170,8 @@ namespace main
                         {
                             log.InfoFormat("Program.ReadEventLog, A user detected, username = {0}, ip = {1}.", username, ip);
 
-                            // This comparison is case-sensitive, unlike the net session path,
-                            // which compares lowercased names.
-                            if (cfg.excludeAdmin && username == "Administrator")
+                            // The name is compared lowercased, as on the net session path.
+                            if (cfg.excludeAdmin && username.ToLower() == "administrator")
                             {
                                 log.Info("Program.ReadEventLog, We exclude admin.");
                                 return;
