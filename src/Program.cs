@@ -378,7 +378,7 @@ namespace main
 
             foreach (string file in fileList)
             {
-                if (file.Contains("-"))
+                if (Path.GetFileName(file).Contains("-"))
                 {
                     // Stripping the prefix leaves a token that compares as text against
                     // "yyyy-MM-dd". Because that format sorts lexicographically, "2024-01-05" is

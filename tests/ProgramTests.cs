@@ -215,6 +215,8 @@ namespace tests
             WaitFor("MyServer started");
             Assert.False(File.Exists(old));
             Assert.True(File.Exists(recent));
+            // The folder's path holds a "-" (tests.csproj); the log being written stays.
+            Assert.True(File.Exists(NxPath.LOG_FILENAME));
             File.Delete(recent);
         }
 
