@@ -86,12 +86,12 @@ namespace main
         {
             // The name is lowercased before hashing, so "Alice" and "alice" produce the same MD5
             // hex. Servers only ever receive the hash, never the raw name.
-            string lowercaseed_uname = Lib.MD5Hash(uname.ToLower());
+            string unameHash = Lib.MD5Hash(uname.ToLower());
             string[] serverArr = cfg.GetServerArr();
             // Each configured server gets the same line in turn, with a 2000 timeout per send.
             foreach (string server in serverArr)
             {
-                string sendStr = string.Format("/LHU {0} {1}", ip, lowercaseed_uname);
+                string sendStr = string.Format("/LHU {0} {1}", ip, unameHash);
                 log.Debug("Program._SendUname, " + sendStr);
                 Lib.SockPrintLine(server, Global.LOGIN_PORT, sendStr, 2000);
             }
