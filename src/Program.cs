@@ -135,14 +135,14 @@ namespace main
         {
             StringDictionary dict = new StringDictionary();
             string[] lines = text.Split('\n');
-            foreach (string line in lines)
+            foreach (string rawLine in lines)
             {
-                string line1 = line.Trim();
+                string line = rawLine.Trim();
                 // Lines without a colon are skipped. The value is only the text between the first
                 // and second colon, and a repeated label keeps the last one seen.
-                if (line1.Contains(":"))
+                if (line.Contains(":"))
                 {
-                    string[] sp = line1.Split(new char[] { ':' });
+                    string[] sp = line.Split(new char[] { ':' });
                     dict[sp[0].Trim()] = sp[1].Trim();
                 }
             }
